@@ -46,7 +46,7 @@ public class BenchCutscene : CutsceneEntity
         yield return 0.2f;
         Audio.SetAmbience("event:/WhereAmI/noiseamb", true);
 
-        yield return WindowUtils.WindowShakeRoutine();
+        yield return WindowUtils.WindowShakeRoutine(0.5f);
         level.Session.SetFlag("scribbles", true);
         yield return 0.05f;
         player.DummyAutoAnimate = true;

@@ -1,6 +1,6 @@
 using Celeste.Mod.WhereAmI.Entities;
 using Celeste.Mod.WhereAmI.Imports;
-using Celeste.Mod.WhereAmI.Imports.Imports;
+using static Celeste.Mod.WhereAmI.Imports.Imports;
 using Celeste.Mod.WhereAmI.Triggers;
 using Celeste.Mod.WhereAmI.Utils;
 using MonoMod.ModInterop;
