@@ -248,7 +248,7 @@ public class WalkBackwards : CutsceneEntity
         player.DummyAutoAnimate = true;
         yield return 0.25f;
         Add(new Coroutine(PanCamera(player, 2f)));
-        yield return player.DummyWalkTo(player.Position.X + 32f, speedMultiplier: 1);
+        yield return player.DummyWalkTo(player.Position.X + 32f, walkBackwards: true, speedMultiplier: 1);
         player.StateMachine.State = 20;
         
         yield return 2f;

@@ -63,7 +63,7 @@ namespace Celeste.Mod.StyleMaskHelper {
         /// <summary>Masked stylegrounds leave the normal backdrop pass and are drawn from their buffers after it.</summary>
         public override void Load() => On.Celeste.BackdropRenderer.Render += (orig, self, scene) => {
             StylegroundMaskRenderer masks = StylegroundMaskRenderer.Instance;
-            if (masks == null || scene is not Level level) {
+            if (masks == null || scene is not Level level || self != level.Background && self != level.Foreground) {
                 orig(self, scene);
                 return;
             }
@@ -167,18 +167,19 @@ namespace Celeste.Mod.StyleMaskHelper.Entities {
 
         public override void BeforeRender(Scene scene) => RenderStylegroundsIntoBuffers(scene);
 
-        /// <summary>Each masked styleground is drawn into the buffer of its tag, as the camera sees it.</summary>
+        /// <summary>The masked stylegrounds of each tag are drawn together into its buffer, as the camera sees them.</summary>
         public void RenderStylegroundsIntoBuffers(Scene scene) {
             if (scene is not Level level) return;
             HashSet<string> tags = level.Tracker.GetEntities<StylegroundMask>().Cast<StylegroundMask>().SelectMany(m => m.RenderTags).ToHashSet();
             foreach ((BackdropRenderer backdrops, bool fg) in new[] { (level.Background, false), (level.Foreground, true) })
-                foreach (Backdrop backdrop in backdrops.Backdrops)
-                    foreach (string tag in backdrop.Tags.Where(tags.Contains)) {
-                        Engine.Graphics.GraphicsDevice.SetRenderTarget(GetBuffer(tag, fg));
-                        Engine.Graphics.GraphicsDevice.Clear(Color.Transparent);
-                        DummyBackdropRenderer.Backdrops = [backdrop];
-                        DummyBackdropRenderer.Render(scene);
-                    }
+                foreach (string tag in tags) {
+                    List<Backdrop> tagged = backdrops.Backdrops.Where(b => b.Tags.Contains(tag)).ToList();
+                    if (tagged.Count == 0) continue;
+                    Engine.Graphics.GraphicsDevice.SetRenderTarget(GetBuffer(tag, fg));
+                    Engine.Graphics.GraphicsDevice.Clear(Color.Transparent);
+                    DummyBackdropRenderer.Backdrops = tagged;
+                    DummyBackdropRenderer.Render(scene);
+                }
             Engine.Graphics.GraphicsDevice.SetRenderTarget(null);
         }
 

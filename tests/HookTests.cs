@@ -23,6 +23,7 @@ public class HookTests {
             Host.Module.Load();
         }
         Host.StepUntil(() => Engine.Scene is Celeste.Mod.WhereAmI.Scenes.OverworldNextFall);
+        Celeste.Mod.WhereAmI.Entities.TheEvilFuckedUpFakeMenu.ScaleSkybox = false;
     }
 
     [Fact]

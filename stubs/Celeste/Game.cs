@@ -161,7 +161,7 @@ namespace Celeste {
 
     /// <summary>Opens the error log for the player to read.</summary>
     public static class ErrorLog {
-        public static bool Opened { get; private set; }
+        public static bool Opened { get; set; }
         public static void Open() => Opened = true;
     }
 

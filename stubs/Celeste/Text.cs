@@ -157,13 +157,11 @@ namespace Celeste {
                 if (args.Count > 0) goto Unknown;
                 continue;
             Trigger:
-                if (eventType == "trigger") {
-                    group.Nodes.Add(new Trigger { Index = int.Parse(args[0]) });
-                    continue;
-                }
-                group.Nodes.Add(new Trigger { Index = int.TryParse(args.FirstOrDefault(), out int index) ? index : -1, Silent = true });
+                if (eventType == "trigger") group.Nodes.Add(new Trigger { Index = int.Parse(args[0]) });
+                else if (eventType == "silent_trigger") group.Nodes.Add(new Trigger { Index = int.Parse(args[0]), Silent = true });
                 continue;
             Unknown:
+                // Kept as a trigger with no event, unless a hook has already made nodes of it.
                 if (count == group.Nodes.Count) group.Nodes.Add(new Trigger { Label = command });
             }
             return group;
@@ -225,9 +223,9 @@ namespace Celeste {
                     yield return events[trigger.Index]();
                 } else if (node is FancyText.Char) {
                     yield return 0.01f;
+                    // The end of a sentence holds a moment longer.
+                    if (((FancyText.Char) node).Character is '.' or '!' or '?') yield return 0.2f;
                 }
-                // The node stays the current one across the wait above.
-                if (node == null) yield break;
             }
             yield return WaitForConfirm();
             Close();

@@ -35,6 +35,7 @@ public class Engine : Game {
         Graphics = new GraphicsDeviceManager { GraphicsDevice = GraphicsDevice };
         Commands = new Commands();
         Monocle.Draw.Initialize(GraphicsDevice);
+        Celeste.MessageBoxes.Watch();
     }
 
     protected override void Update(GameTime gameTime) {

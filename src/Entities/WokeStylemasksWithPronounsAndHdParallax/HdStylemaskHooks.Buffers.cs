@@ -9,9 +9,9 @@ namespace Celeste.Mod.WhereAmI.Entities.WokeStylemasksWithPronounsAndHdParallax;
 
 public static partial class HdStylemaskHooks {
     /// <summary>
-    /// After the original has drawn the non-HD stylegrounds into their buffers, each masked HD
-    /// parallax is drawn at screen resolution into its "hd_" buffer, which GetBuffer makes six times
-    /// the size while GetHdBackdrop is set.
+    /// After the original has drawn the non-HD stylegrounds into their buffers, the masked HD
+    /// parallaxes of each tag are drawn together at screen resolution into its "hd_" buffer, which
+    /// GetBuffer makes six times the size while GetHdBackdrop is set.
     /// </summary>
     private static void HookRenderStylegroundsIntoBuffers(Action<StylegroundMaskRenderer, Scene> orig, StylegroundMaskRenderer self, Scene scene) {
         orig(self, scene);
@@ -21,17 +21,18 @@ public static partial class HdStylemaskHooks {
         BackdropRenderer dummy = (BackdropRenderer) DummyBackdropRenderer.GetValue(null);
 
         foreach ((BackdropRenderer renderer, bool foreground) in new[] { (level.Background, false), (level.Foreground, true) }) {
-            foreach (Backdrop backdrop in renderer.Backdrops.Where(IsHdParallax)) {
-                foreach (string tag in backdrop.Tags.Where(maskTags.Contains)) {
-                    GetHdBackdrop = true;
-                    VirtualRenderTarget buffer = StylegroundMaskRenderer.GetBuffer(tag, foreground);
-                    GetHdBackdrop = false;
+            foreach (string tag in maskTags) {
+                List<Backdrop> backdrops = renderer.Backdrops.Where(b => IsHdParallax(b) && b.Tags.Contains(tag)).ToList();
+                if (backdrops.Count == 0) continue;
 
-                    Engine.Graphics.GraphicsDevice.SetRenderTarget(buffer);
-                    Engine.Graphics.GraphicsDevice.Clear(Color.Transparent);
-                    dummy.Backdrops = [backdrop];
-                    RenderForReal.Invoke(null, [level, dummy]);
-                }
+                GetHdBackdrop = true;
+                VirtualRenderTarget buffer = StylegroundMaskRenderer.GetBuffer(tag, foreground);
+                GetHdBackdrop = false;
+
+                Engine.Graphics.GraphicsDevice.SetRenderTarget(buffer);
+                Engine.Graphics.GraphicsDevice.Clear(Color.Transparent);
+                dummy.Backdrops = backdrops;
+                RenderForReal.Invoke(null, [level, dummy]);
             }
         }
 
