@@ -54,10 +54,10 @@ Player player = level.Tracker.GetEntity<Player>();
 int played = 0;
 Input.MoveX.Value = 1;
 Step(240, () => {
-    foreach (var sound in Audio.Played.Skip(played)) Console.WriteLine($"audio: {sound.Path} {string.Join(" ", sound.Parameters.Select(p => p.Key + "=" + p.Value))}");
+    foreach (var sound in Audio.Played.Skip(played)) Console.WriteLine($"audio: {sound.Path}{string.Concat(sound.Parameters.Select(p => $" {p.Key}={p.Value}"))}");
     played = Audio.Played.Count;
     if (player.X > 40 && player.X < 82 && !level.CanRetry && level.PauseLock) { Console.WriteLine($"x {player.X:0}: retry off and pause locked (room b-00)"); player.X = 82; }
-    if (level.Zoom > 1.9f && player.X < 200) { Console.WriteLine($"x {player.X:0}: camera zoomed to {level.Zoom:0.0}"); player.X = 200; }
+    if (level.Zoom >= 2f && player.X < 200) { Console.WriteLine($"x {player.X:0}: camera zoomed to {level.Zoom:0.0}"); player.X = 200; }
 });
 Input.MoveX.Value = 0;
 Step(60 * 22, () => {

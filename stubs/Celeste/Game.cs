@@ -17,13 +17,19 @@ namespace Celeste {
         /// <summary>Native libraries the game and the mod name: SDL2 from the system, Win32 from the stand-in.</summary>
         [ModuleInitializer]
         internal static void Natives() {
-            if (Environment.GetEnvironmentVariable("SDL_VIDEODRIVER") == null) Environment.SetEnvironmentVariable("SDL_VIDEODRIVER", "dummy");
+            // Set in the native environment, where SDL reads them.
+            setenv("SDL_VIDEODRIVER", "offscreen", 0);
+            setenv("XDG_RUNTIME_DIR", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "runtime-" + Environment.UserName),
+                UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute).FullName, 0);
             AssemblyLoadContext.Default.ResolvingUnmanagedDll += (assembly, name) => name switch {
                 "SDL2" => NativeLibrary.Load("libSDL2-2.0.so.0"),
                 "user32.dll" or "kernel32.dll" => NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "libwin32.so")),
                 _ => IntPtr.Zero
             };
         }
+
+        [DllImport("libc")]
+        private static extern int setenv(string name, string value, int overwrite);
 
         private class HostModule(string name) : EverestModule {
             public override void Load() { }
