@@ -88,7 +88,7 @@ namespace Celeste {
     }
 
     public static class Input {
-        public static readonly VirtualButton MenuConfirm = new(), MenuJournal = new(), Jump = new(), Grab = new();
+        public static readonly VirtualButton MenuConfirm = new(), MenuJournal = new(), Jump = new();
         public static readonly VirtualIntegerAxis MoveX = new();
     }
 

@@ -10,7 +10,6 @@ using YamlDotNet.Serialization;
 namespace Celeste.Mod {
     public class EverestModuleMetadata {
         public string Name { get; set; }
-        public string Version { get; set; }
         public string DLL { get; set; }
     }
 

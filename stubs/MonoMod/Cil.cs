@@ -56,7 +56,6 @@ namespace MonoMod.Cil {
 
         public Collection<Instruction> Instrs => Context.Instrs;
         public Instruction Next => index < Instrs.Count ? Instrs[index] : null;
-        public Instruction Prev => index > 0 ? Instrs[index - 1] : null;
 
         public int Index {
             get => index;

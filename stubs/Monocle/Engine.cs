@@ -69,7 +69,6 @@ public class Scene : IEnumerable<Entity> {
     public bool Paused;
     public bool Focused;
     public float TimeActive;
-    public float RawTimeActive;
     public readonly EntityList Entities;
     public readonly TagLists TagLists = new();
     public readonly RendererList RendererList;
@@ -95,7 +94,6 @@ public class Scene : IEnumerable<Entity> {
 
     public virtual void BeforeUpdate() {
         if (!Paused) TimeActive += Engine.DeltaTime;
-        RawTimeActive += Engine.DeltaTime;
         Entities.UpdateLists();
         RendererList.UpdateLists();
     }

@@ -6,9 +6,7 @@ using Microsoft.Xna.Framework.Graphics;
 using SDL2;
 
 namespace Microsoft.Xna.Framework {
-    public class GameTime {
-        public TimeSpan ElapsedGameTime = TimeSpan.FromSeconds(1.0 / 60.0);
-    }
+    public class GameTime { }
 
     public class GameWindow {
         public IntPtr Handle { get; internal set; }
@@ -17,9 +15,6 @@ namespace Microsoft.Xna.Framework {
     public class GraphicsDeviceManager {
         public GraphicsDevice GraphicsDevice { get; internal set; }
         public bool IsFullScreen { get; set; }
-        public int PreferredBackBufferWidth { get; set; } = 1920;
-        public int PreferredBackBufferHeight { get; set; } = 1080;
-        public void ApplyChanges() { }
     }
 
     public class Game {
@@ -53,7 +48,7 @@ namespace Microsoft.Xna.Framework.Graphics {
     public enum SpriteSortMode { Deferred, Immediate, Texture, BackToFront, FrontToBack }
     public enum SpriteEffects { None, FlipHorizontally, FlipVertically }
 
-    public class BlendState { public static readonly BlendState AlphaBlend = new(), Additive = new(), Opaque = new(); }
+    public class BlendState { public static readonly BlendState AlphaBlend = new(); }
     public class SamplerState { public static readonly SamplerState PointClamp = new(), PointWrap = new(), LinearClamp = new(), LinearWrap = new(); }
     public class DepthStencilState { public static readonly DepthStencilState Default = new(), None = new(); }
     public class RasterizerState { public static readonly RasterizerState CullNone = new(), CullCounterClockwise = new(); }
