@@ -2,6 +2,7 @@
 // masks drawn from per-tag buffers), MaxHelpingHand (HD parallax stylegrounds) and HamburgerHelper
 // (its window helpers, exported for mod interop).
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Celeste.Mod.Entities;
 using Celeste.Mod.StyleMaskHelper.Compat;
 using Celeste.Mod.StyleMaskHelper.Entities;
@@ -84,6 +85,7 @@ namespace Celeste.Mod.StyleMaskHelper.Compat {
         public static int BufferWidth => 320;
         public static int BufferHeight => 180;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static VirtualRenderTarget EnsureBufferDimensions(VirtualRenderTarget target) {
             if (target.Width == BufferWidth && target.Height == BufferHeight) return target;
             target.Width = BufferWidth;
@@ -152,6 +154,7 @@ namespace Celeste.Mod.StyleMaskHelper.Entities {
 
         public static Dictionary<string, VirtualRenderTarget> GetBuffers(bool foreground) => foreground ? foregroundBuffers : backgroundBuffers;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static VirtualRenderTarget GetBuffer(string tag, bool foreground) {
             Dictionary<string, VirtualRenderTarget> buffers = GetBuffers(foreground);
             if (!buffers.TryGetValue(tag, out VirtualRenderTarget buffer))
@@ -168,6 +171,7 @@ namespace Celeste.Mod.StyleMaskHelper.Entities {
         public override void BeforeRender(Scene scene) => RenderStylegroundsIntoBuffers(scene);
 
         /// <summary>The masked stylegrounds of each tag are drawn together into its buffer, as the camera sees them.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderStylegroundsIntoBuffers(Scene scene) {
             if (scene is not Level level) return;
             HashSet<string> tags = level.Tracker.GetEntities<StylegroundMask>().Cast<StylegroundMask>().SelectMany(m => m.RenderTags).ToHashSet();
@@ -183,12 +187,14 @@ namespace Celeste.Mod.StyleMaskHelper.Entities {
             Engine.Graphics.GraphicsDevice.SetRenderTarget(null);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void RenderWith(Scene scene, bool fg = false, bool behind = false) {
             Foreground = fg;
             Render(scene);
         }
 
         /// <summary>Draws each tag's buffer through the masks that show it.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Render(Scene scene) {
             if (scene is not Level level) return;
             Draw.SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullNone, null, level.Camera.Matrix);

@@ -128,6 +128,7 @@ namespace Celeste {
         public override void Update(Scene scene) { foreach (Backdrop b in Backdrops) b.Update(scene); }
         public override void BeforeRender(Scene scene) { foreach (Backdrop b in Backdrops) b.BeforeRender(scene); }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Render(Scene scene) {
             foreach (Backdrop backdrop in Backdrops)
                 if (backdrop.Visible) backdrop.Render(scene);
