@@ -31,10 +31,10 @@ namespace Celeste {
         [DllImport("libc")]
         private static extern int setenv(string name, string value, int overwrite);
 
-        private class HostModule(string name) : EverestModule {
+        /// <summary>The host's own modules, listed beside the mods.</summary>
+        private class HostModule : EverestModule {
             public override void Load() { }
             public override void Unload() { }
-            public string Name = name;
         }
 
         /// <summary>Boots the game: settings, art, buffers, dialog, the host's own modules and the installed helper mods.</summary>
@@ -50,7 +50,7 @@ namespace Celeste {
             Everest.Loader.EntityLoaders["cutsceneNode"] = (_, _, offset, data) => new CutsceneNode(data, offset);
             Everest.Loader.EntityLoaders["eventTrigger"] = (_, _, offset, data) => new EventTrigger(data, offset);
             foreach (string name in new[] { "Celeste", "Everest" })
-                Everest.Modules.Add(new HostModule(name) { Metadata = new EverestModuleMetadata { Name = name } });
+                Everest.Modules.Add(new HostModule { Metadata = new EverestModuleMetadata { Name = name } });
             Everest.Loader.Register(new Mod.HamburgerHelper.HamburgerHelperModule(), typeof(Celeste).Assembly);
             Everest.Loader.Register(new Mod.StyleMaskHelper.StyleMaskModule(), typeof(Celeste).Assembly);
             Everest.Loader.Register(new Mod.MaxHelpingHand.MaxHelpingHandModule(), typeof(Celeste).Assembly);
