@@ -2,14 +2,7 @@ using Celeste.Mod.WhereAmI.Utils;
 using SDL2;
 
 /// <summary>Each cutscene started by an event trigger under the player, run to its end.</summary>
-public class CutsceneTests : IDisposable {
-    private static readonly nint Window = Engine.Instance.Window.Handle;
-
-    /// <summary>Textboxes go on at once.</summary>
-    public CutsceneTests() => Input.MenuConfirm.Pressed = true;
-
-    public void Dispose() => Input.MenuConfirm.Pressed = false;
-
+public class CutsceneTests : ConfirmHeld {
     private static (Level, Player) Play(string id, float playerY, params EntityData[] more) {
         Level level = Host.Enter([Host.Place("player", 40, playerY), Host.Place("eventTrigger", 0, 0, 320, 160, ("event", "WhereAmI/" + id)), ..more]);
         Host.StepUntil(() => level.Entities.OfType<CutsceneEntity>().Any(), 3);

@@ -54,3 +54,12 @@ public static class Host {
         throw new TimeoutException("nothing came within " + frames + " frames");
     }
 }
+
+/// <summary>Tests whose textboxes go on at once: confirm is held while each runs.</summary>
+public abstract class ConfirmHeld : IDisposable {
+    protected static readonly nint Window = Engine.Instance.Window.Handle;
+
+    protected ConfirmHeld() => Input.MenuConfirm.Pressed = true;
+
+    public void Dispose() => Input.MenuConfirm.Pressed = false;
+}

@@ -6,14 +6,7 @@ using Celeste.Mod.WhereAmI.Utils;
 using SDL2;
 
 /// <summary>Each trigger in a room on its own, entered by the player walking into it.</summary>
-public class TriggerTests : IDisposable {
-    private static readonly nint Window = Engine.Instance.Window.Handle;
-
-    /// <summary>Textboxes go on at once.</summary>
-    public TriggerTests() => Input.MenuConfirm.Pressed = true;
-
-    public void Dispose() => Input.MenuConfirm.Pressed = false;
-
+public class TriggerTests : ConfirmHeld {
     /// <summary>The room's player, set walking to x as a scripted move does.</summary>
     internal static Player Walk(Level level, float x) {
         Player player = level.Tracker.GetEntity<Player>();
