@@ -77,4 +77,25 @@ public class OverlayTests {
             SDL.SDL_SetWindowPosition(game, startX, startY);
         }
     }
+
+    [Fact]
+    public void AfterALoaderFrameTheOpenOverlayStillCentresTheGameWindow() {
+        IntPtr game = Engine.Instance.Window.Handle;
+        SDL.SDL_GetWindowPosition(game, out int startX, out int startY);
+        try {
+            EntityData[] room = [Host.Place("player", 60, 160), Host.Place("WhereAmI/TestTrigger", 40, 100, 40, 80)];
+            Host.Enter(room);
+            Host.Step();
+            Host.Enter(room);
+            SDL.SDL_SetWindowPosition(game, 5, 5);
+            Host.Step();
+            SDL.SDL_GetDisplayBounds(0, out SDL.SDL_Rect display);
+            SDL.SDL_GetWindowSize(game, out int gw, out int gh);
+            SDL.SDL_GetWindowPosition(game, out int gx, out int gy);
+            Assert.Equal((display.x + (display.w - gw) / 2, display.y + (display.h - gh) / 2), (gx, gy));
+        } finally {
+            WindowUtils.CloseOverlay();
+            SDL.SDL_SetWindowPosition(game, startX, startY);
+        }
+    }
 }

@@ -251,7 +251,7 @@ public static class WindowUtils {
         SDL.SDL_SetWindowAlwaysOnTop(SecondWindow, (flags & (uint)SDL.SDL_WindowFlags.SDL_WINDOW_ALWAYS_ON_TOP) != 0
             ? SDL.SDL_bool.SDL_TRUE
             : SDL.SDL_bool.SDL_FALSE);
-        if (Engine.Scene is not Level level) return;
+        if (Engine.Scene is not Level level) { IsRenderingMirror = false; return; }
         var prevRenderTargets = device.GetRenderTargets();
 
         var player = level.Tracker.GetEntity<Player>();
