@@ -3,16 +3,22 @@ using SDL2;
 
 /// <summary>Each cutscene started by an event trigger under the player, run to its end.</summary>
 public class CutsceneTests : ConfirmHeld {
-    private static (Level, Player) Play(string id, float playerY, params EntityData[] more) {
-        Level level = Host.Enter([Host.Place("player", 40, playerY), Host.Place("eventTrigger", 0, 0, 320, 160, ("event", "WhereAmI/" + id)), ..more]);
-        Host.StepUntil(() => level.Entities.OfType<CutsceneEntity>().Any(), 3);
+    /// <summary>A trigger starting right of the player is walked into.</summary>
+    private static (Level, Player) Play(string id, float playerY, int triggerX = 0, params EntityData[] more) {
+        Level level = Host.Enter([Host.Place("player", 40, playerY), Host.Place("eventTrigger", triggerX, 0, 320 - triggerX, 160, ("event", "WhereAmI/" + id)), ..more]);
+        Input.MoveX.Value = Math.Sign(triggerX);
+        try {
+            Host.StepUntil(() => level.Entities.OfType<CutsceneEntity>().Any(), triggerX == 0 ? 3 : 60);
+        } finally {
+            Input.MoveX.Value = 0;
+        }
         Host.StepUntil(() => !level.Entities.OfType<CutsceneEntity>().Any(), 1200);
         return (level, level.Tracker.GetEntity<Player>());
     }
 
     [Fact]
     public void BenchWalksToItsNodeSitsAndHandsControlBack() {
-        (Level level, Player player) = Play("Bench", 160, Host.Place("cutsceneNode", 120, 160, values: ("nodeName", "bench")));
+        (Level level, Player player) = Play("Bench", 160, 0, Host.Place("cutsceneNode", 120, 160, values: ("nodeName", "bench")));
         Assert.InRange(player.X, 115f, 125f);
         Assert.Equal((Player.StNormal, false, false, "event:/WhereAmI/noiseamb", true), (player.StateMachine.State, player.StateMachine.Locked,
             level.PauseLock, Audio.GetEventName(Audio.CurrentAmbienceEventInstance), level.Session.GetFlag("scribbles")));
@@ -28,7 +34,9 @@ public class CutsceneTests : ConfirmHeld {
 
     [Fact]
     public void SkyRunsThroughItsFlagsTitlesAndSoundsToTheEnd() {
-        (Level level, Player player) = Play("Sky", 160);
+        (Level level, Player player) = Play("Sky", 160, 60);
+        Assert.Equal(160f, player.Y);
+        Assert.InRange(player.X, 56f, 70f);
         Assert.Superset(new HashSet<string> { "sky", "sky2", "sky3", "fgGlitch", "skycutsceneOver" }, level.Session.Flags);
         Assert.Equal(("(do you remember?)", "event:/none", "event:/WhereAmI/noiseamb", false, true, Player.StNormal), (SDL.SDL_GetWindowTitle(Window),
             Audio.CurrentMusic, Audio.GetEventName(Audio.CurrentAmbienceEventInstance), level.PauseLock, player.Visible, player.StateMachine.State));

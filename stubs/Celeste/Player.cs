@@ -77,6 +77,7 @@ namespace Celeste {
         public bool DummyAutoAnimate = true, AutoJump, ForceCameraUpdate, Ducking;
         public float AutoJumpTimer;
         public Holdable Holding;
+        private bool dummyWalking;
 
         public Player(Vector2 position) : base(position) {
             Collider = new Hitbox(8f, 11f, -4f, -11f);
@@ -123,7 +124,9 @@ namespace Celeste {
             return StNormal;
         }
 
+        /// <summary>Stands still unless DummyWalkTo walks the player.</summary>
         private int DummyUpdate() {
+            if (!dummyWalking) Speed.X = Calc.Approach(Speed.X, 0f, 1000f * Engine.DeltaTime);
             Fall();
             return StDummy;
         }
@@ -144,12 +147,14 @@ namespace Celeste {
         public IEnumerator DummyWalkTo(float x, bool walkBackwards = false, float speedMultiplier = 1f, bool keepWalkingIntoWalls = false) {
             StateMachine.State = StDummy;
             while (Math.Abs(X - x) > 4f && Scene != null) {
+                dummyWalking = true;
                 int direction = Math.Sign(x - X);
                 Speed.X = Calc.Approach(Speed.X, direction * 64f * speedMultiplier, 1000f * Engine.DeltaTime);
                 if (!walkBackwards) Facing = (Facings) direction;
                 if (!keepWalkingIntoWalls && CollideFirst<Solid>(Position + new Vector2(direction, 0f)) != null) break;
                 yield return null;
             }
+            dummyWalking = false;
             Speed.X = 0f;
         }
     }
