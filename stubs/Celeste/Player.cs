@@ -77,7 +77,7 @@ namespace Celeste {
         public bool DummyAutoAnimate = true, AutoJump, ForceCameraUpdate, Ducking;
         public float AutoJumpTimer;
         public Holdable Holding;
-        private bool dummyWalking;
+        private bool dummyWalking; // set by each step of DummyWalkTo, read once by DummyUpdate
 
         public Player(Vector2 position) : base(position) {
             Collider = new Hitbox(8f, 11f, -4f, -11f);
@@ -127,6 +127,7 @@ namespace Celeste {
         /// <summary>Stands still unless DummyWalkTo walks the player.</summary>
         private int DummyUpdate() {
             if (!dummyWalking) Speed.X = Calc.Approach(Speed.X, 0f, 1000f * Engine.DeltaTime);
+            dummyWalking = false;
             Fall();
             return StDummy;
         }
@@ -154,7 +155,6 @@ namespace Celeste {
                 if (!keepWalkingIntoWalls && CollideFirst<Solid>(Position + new Vector2(direction, 0f)) != null) break;
                 yield return null;
             }
-            dummyWalking = false;
             Speed.X = 0f;
         }
     }
