@@ -35,5 +35,13 @@ public class EntityTests {
         Host.StepUntil(() => Engine.Scene is OverworldNextFall, 600);
         TheEvilFuckedUpFakeMenu.ScaleSkybox = false;
         Assert.Equal("...", MessageBoxes.Shown[^1].title);
+
+        // Left while the world is gone (a restart or quit): the next level draws again.
+        level = Host.Enter(Host.Place("player", 244, 160), Host.Place("WhereAmI/Icon", 150, 148), Host.Place("WhereAmI/RecycleBin", 236, 146));
+        level.Tracker.GetEntity<Icon>().RemoveSelf();
+        Host.StepUntil(() => level.Tracker.GetEntity<Player>() == null, 90);
+        Host.Enter();
+        Host.Step();
+        Assert.Contains(Engine.Instance.GraphicsDevice.Calls, c => c.Target == GameplayBuffers.Level.Target);
     }
 }

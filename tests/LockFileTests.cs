@@ -38,7 +38,7 @@ public class LockFileTests {
             Host.Enter();
             Engine.Commands.drawCommands.Clear();
             Engine.Commands.commandHistory.Clear();
-            string[] lines = ["i belong here", "i dont belong here.", "you don't belong here", "geen", "pink 3", "I belong here", "clear", "clear", "clear", "whereami_deleteunloadfile", "green", "a", "a", "b"];
+            string[] lines = ["i belong here", "i dont belong here.", "you don't belong here", "geen", "pink 3", "I belong here", "clear", "clear", "clear", "whereami_deleteunloadfile", "green", "a", "a", " , "];
             foreach (string line in lines) Type(line);
             Assert.Equal([
                 ("you don't.", Color.Orange), ("correct.", Color.Orange), ("yes, that is what i told you.", Color.Orange), ("you don't belong here.", Color.Green),
@@ -46,14 +46,14 @@ public class LockFileTests {
                 ("someone won't always be there to silence the things you don't like to hear", Color.Orange), ("you don't belong here.", Color.Red), ("you don't belong here.", Color.Red),
                 ("you don't belong here.", Color.Red), ("you don't belong here.", Color.Green), ("you don't belong here.", Color.Red), ("you don't belong here.", Color.Red), ("you don't belong here.", Color.Red)
             ], Engine.Commands.drawCommands.AsEnumerable().Reverse().Select(l => (l.Text, l.Color)));
-            Assert.Equal(["b", "a", "green", "whereami_deleteunloadfile", "clear", "I belong here", "pink 3", "geen", "you don't belong here", "i dont belong here.", "i belong here"], Engine.Commands.commandHistory);
+            Assert.Equal([" , ", "a", "green", "whereami_deleteunloadfile", "clear", "I belong here", "pink 3", "geen", "you don't belong here", "i dont belong here.", "i belong here"], Engine.Commands.commandHistory);
             Type("i belong here");
             Type("i belong here");
             Host.Step(60 * 40);
             Assert.Equal(0, exited);
             Assert.Equal("once this is all over, the cycle will repeat itself again.", Engine.Commands.drawCommands[0].Text);
             Host.StepUntil(() => exited == 1, 120);
-            Assert.Equal(["b", "a"], Engine.Commands.commandHistory.Take(2));
+            Assert.Equal([" , ", "a"], Engine.Commands.commandHistory.Take(2));
         } finally {
             Engine.Instance.Exiting -= exit;
             Host.Module.Unload();

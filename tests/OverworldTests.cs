@@ -41,6 +41,10 @@ public class OverworldTests {
         Host.Step();
         Assert.Null(TheEvilFuckedUpFakeMenu.TransitionSnow);
         Assert.DoesNotContain(calls, c => c.Kind == "mountain");
+        // Entered without the snow transition: no snow is carried, and the level still runs.
+        Host.Enter(Host.Place("WhereAmI/TheEvilFuckedUpFakeMenu", 0, 0));
+        Host.Step(2);
+        Assert.Contains(calls, c => c.Kind == "mountain");
     }
 
     [Fact]

@@ -40,12 +40,15 @@ public class TitleTests {
     }
 
     [Fact]
-    public void SaveAndQuitHidesTheWindowAndExitsHalfASecondLater() {
+    public void SaveAndQuitHidesTheWindowAndExitsHalfASecondLaterWhileARestartOnlyReloads() {
         Level level = Host.Enter(Host.Place("player", 100, 160));
         int exited = 0;
         EventHandler<EventArgs> exit = (_, _) => exited++;
         Engine.Instance.Exiting += exit;
         try {
+            Engine.Scene = new LevelExit(LevelExit.Mode.Restart, level.Session);
+            Host.StepUntil(() => Engine.Scene != level && Engine.Scene is Level, 60);
+            Assert.Equal(0u, SDL.SDL_GetWindowFlags(Engine.Instance.Window.Handle) & (uint) SDL.SDL_WindowFlags.SDL_WINDOW_HIDDEN);
             Engine.Scene = new LevelExit(LevelExit.Mode.SaveAndQuit, level.Session);
             Host.StepUntil(() => Engine.Scene is SaveQuitScene);
             Assert.NotEqual(0u, SDL.SDL_GetWindowFlags(Engine.Instance.Window.Handle) & (uint) SDL.SDL_WindowFlags.SDL_WINDOW_HIDDEN);

@@ -121,6 +121,10 @@ public class TriggerTests : ConfirmHeld {
         Assert.Equal("Celeste (you don't belong here.)", SDL.SDL_GetWindowTitle(Window));
         Assert.InRange(player.X, 240f, 252f);
         Assert.True(snow.Alpha < 0f && TheEvilFuckedUpFakeMenu.TransitionSnow == null);
+        // With no snow carried in, the cutscene still ends in the fall.
+        Walk(Host.Enter(Host.Place("player", 20, 160), Host.Place("WhereAmI/OverworldCutscene", 40, 120, 40, 40)), 60);
+        Host.StepUntil(() => Engine.Scene is OverworldNextFall, 2400);
+        TheEvilFuckedUpFakeMenu.ScaleSkybox = false;
     }
 
     [Fact]

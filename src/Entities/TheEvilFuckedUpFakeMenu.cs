@@ -45,9 +45,9 @@ public class TheEvilFuckedUpFakeMenu : Entity {
         base.Awake(scene);
 
         scene.Add(Mountain);
-        // Takes over the snow carried from the menu; Removed clears the static so a later level
-        // starts without it.
-        scene.Add(TransitionSnow);
+        // Takes over the snow carried from the menu, when one was carried; Removed clears the
+        // static so a later level starts without it.
+        if (TransitionSnow != null) scene.Add(TransitionSnow);
         scene.Add(Snow3D);
 
         scene.Add(FakeOuiTitleScreen);

@@ -142,9 +142,10 @@ namespace Celeste.Mod.WhereAmI.Scenes {
                 // if we're doing the inception level, then hide game, open log, somehow make it not crash on close, add game
 
                 IntPtr window = Engine.Instance.Window.Handle;
-                IntPtr console = GetConsoleWindow();
-                // In ShowWindow, 0 hides the console and 5 shows it again.
-                ShowWindow(console, 0);
+                IntPtr console = IntPtr.Zero;
+                // In ShowWindow, 0 hides the console and 5 shows it again. Both calls are Windows
+                // ones: where they can't be loaded, the console is left as it is.
+                try { console = GetConsoleWindow(); ShowWindow(console, 0); } catch (DllNotFoundException) { }
                 SDL2.SDL.SDL_HideWindow(window);
 
                 descend.stop(STOP_MODE.IMMEDIATE);
@@ -157,7 +158,7 @@ namespace Celeste.Mod.WhereAmI.Scenes {
                 // ResetRoutine to finish.
                 yield return WindowUtils.ResetRoutine();
 
-                ShowWindow(console, 5);
+                try { ShowWindow(console, 5); } catch (DllNotFoundException) { }
                 SDL2.SDL.SDL_RaiseWindow(window);
             }
             else {

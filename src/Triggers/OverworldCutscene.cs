@@ -127,11 +127,11 @@ public class OverworldCutscene : Trigger
         FadeWipe wipe = new FadeWipe(level, false);
         wipe.Duration = 3f;
 
-        // Each frame while the 3-second wipe runs, the snow alpha drops by 2 per second. An alpha
-        // of 1 would reach 0 after half a second.
+        // Each frame while the 3-second wipe runs, the carried snow's alpha, if there is one, drops
+        // by 2 per second. An alpha of 1 would reach 0 after half a second.
         while (wipe.Percent < 1f)
         {
-            TheEvilFuckedUpFakeMenu.TransitionSnow.Alpha -= 2f * Engine.DeltaTime;
+            TheEvilFuckedUpFakeMenu.TransitionSnow?.Alpha -= 2f * Engine.DeltaTime;
             yield return null;
         }
         

@@ -44,6 +44,7 @@ namespace Celeste.Mod.WhereAmI.Triggers {
             private const int SegmentWidth = 32;
             private static bool AnimationDone;
             private static float Timer;
+            private bool Captured;
 
             public ScreenMelt(Vector2 position) : base(position) {
                 // HUD, Global and PauseUpdate keep the melt drawing over everything, alive across
@@ -112,6 +113,7 @@ namespace Celeste.Mod.WhereAmI.Triggers {
                 RenderToTarget = true;
                 level.Render();
                 RenderToTarget = false;
+                Captured = true;
 
                 // The snapshot holds still for a quarter second before the columns start to fall.
                 Timer = 0.25f;
@@ -122,7 +124,9 @@ namespace Celeste.Mod.WhereAmI.Triggers {
                 base.Removed(scene);
 
                 // Only MeltTarget is released, and Render and the On hook stop once it is null;
-                // MeltDrawTarget stays alive for the next melt.
+                // MeltDrawTarget stays alive for the next melt. A duplicate that removed itself in
+                // Added took no snapshot, so it leaves the live melt's one alone.
+                if (!Captured) return;
                 MeltTarget?.Dispose();
                 MeltTarget = null;
             }
@@ -172,8 +176,8 @@ namespace Celeste.Mod.WhereAmI.Triggers {
                     return;
                 }
 
-                // The gameplay batch is closed while the render target is swapped, then reopened
-                // at the end so later HUD drawing still has an open batch.
+                // The HUD batch is closed while the render target is swapped, then reopened at the
+                // end as the HUD renderer opens it, so later HUD drawing still has its batch.
                 GameplayRenderer.End();
 
                 GraphicsDevice gd = Engine.Graphics.GraphicsDevice;
@@ -201,7 +205,7 @@ namespace Celeste.Mod.WhereAmI.Triggers {
 
                 gd.SetRenderTargets(previous);
 
-                GameplayRenderer.Begin();
+                HiresRenderer.BeginRender();
             }
         }
 

@@ -73,7 +73,7 @@ public static class CommandBreaker {
         }
         self.currentText = "";
         self.seekIndex = -1;
-        string[] array = new string[args.Length - 1];
+        string[] array = new string[Math.Max(args.Length - 1, 0)];
         for (int i = 1; i < args.Length; i++) {
             array[i - 1] = args[i];
         }

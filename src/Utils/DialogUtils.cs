@@ -111,9 +111,7 @@ public class DialogUtils {
             return;
         }
 
-        // Step back onto that branch so its target can be redirected later.
-        cursor.Index--;
-
+        // AfterLabel leaves the cursor on that branch, so its target can be redirected later.
         delegateIndex = cursor.Index;
         
         // Captures the local holding the parsed argument list.

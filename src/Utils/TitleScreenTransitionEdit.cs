@@ -33,13 +33,15 @@ public class TitleScreenTransitionEdit {
     }
 
     /// <summary>
-    /// Rewrites the intro coroutine. It grabs the title snow, then runs GotoLevel in place of the
-    /// normal snow-to-next-scene step. Any failed match logs and leaves the routine untouched.
+    /// Rewrites the intro coroutine. It grabs the title snow as it is loaded, then runs GotoLevel in
+    /// place of the normal snow-to-next-scene step. The branch after GotoLevel skips that step, the
+    /// grab with it, so the snow goes on through SnowLevelEnterGo. Any failed match logs and leaves
+    /// the routine untouched.
     /// </summary>
     private static void IlNewIntroRoutine(ILContext il) {
         ILCursor cursor = new ILCursor(il);
         ILLabel exitlabel = il.DefineLabel();
-        if (!cursor.TryGotoNextBestFit(MoveType.AfterLabel,
+        if (!cursor.TryGotoNextBestFit(MoveType.After,
             instr => instr.MatchLdcI4(0),
             instr => instr.MatchLdloc1(),
             instr => instr.MatchLdfld<GameLoader>("Snow"))) {
@@ -47,17 +49,17 @@ public class TitleScreenTransitionEdit {
             return;
         }
 
-        // The snow is stored so the fake menu can keep rendering the same snow after the title
-        // intro.
+        // Placed after the snow is loaded, so the delegate takes it and leaves it for the call. The
+        // snow is stored so the fake menu can keep rendering the same snow after the title intro.
         cursor.EmitDelegate(SaveSnow);
-        if (!cursor.TryGotoNextBestFit(MoveType.AfterLabel,
+        if (!cursor.TryGotoNextBestFit(MoveType.After,
             instr => instr.MatchCall<GameLoader>("_GetNextScene"),
             instr => instr.MatchCall<Engine>("set_Scene"))) {
             Logger.Log(LogLevel.Info, "DEBUG", "failed");
             return;
         }
-        // The branch target is the _GetNextScene call, so the jump skips only the instructions
-        // between the insert point and that call.
+        // The branch target is the instruction after set_Scene, so the jump skips the whole
+        // next-scene step, its arguments with it.
         cursor.MarkLabel(exitlabel);
 
         // Rescan from the start. MoveType.Before places GotoLevel ahead of the whole
@@ -120,9 +122,9 @@ public class TitleScreenTransitionEdit {
             Engine.Scene = new SaveQuitScene();
         }
 
-        // Steps back three instructions so both delegates are emitted ahead of the matched
-        // sequence.
-        cursor.Index -= 3;
+        // Steps past the ldarg.0 and the pushed 5, so both delegates run with the 5 on top of the
+        // stack.
+        cursor.Index += 2;
         cursor.EmitDelegate(StartModeChange);
         cursor.EmitDelegate(LeaveGame);
     }

@@ -199,7 +199,7 @@ public static class WindowUtils {
             // display, the cursor is hidden and parked instead.
             var cursorPos = lerp + cursorOffset;
             var uhohstinky = cursorPos.X > displayBounds.x + displayBounds.w || cursorPos.X < displayBounds.x || cursorPos.Y > displayBounds.y + displayBounds.h || cursorPos.Y < displayBounds.y;
-            cursorPos = uhohstinky ? new Vector2(displayBounds.x + displayBounds.w, (displayBounds.y + displayBounds.h) / 2f) : cursorPos;
+            cursorPos = uhohstinky ? new Vector2(displayBounds.x + displayBounds.w, displayBounds.y + displayBounds.h / 2f) : cursorPos;
             SDL.SDL_ShowCursor(uhohstinky ? 0 : 1);
             SDL.SDL_WarpMouseGlobal((int)cursorPos.X, (int)cursorPos.Y);
             yield return null;

@@ -90,7 +90,7 @@ namespace Celeste {
 
         public override void Begin() {
             base.Begin();
-            Add(Snow);
+            if (Snow != null) Add(Snow);
         }
     }
 
@@ -110,13 +110,10 @@ namespace Celeste {
                 yield return null;
             }
             yield return 0.5f;
-            // The loader stops drawing its snow; the next scene carries it on.
-            Snow.Visible = false;
-            Engine.Scene = _GetNextScene(Snow);
+            Engine.Scene = _GetNextScene(Overworld.StartMode.Titlescreen, Snow);
         }
 
-        /// <summary>The title screen, unless a scene change is already on its way.</summary>
-        public static Scene _GetNextScene(HiresSnow snow) =>
-            Engine.NextScene != Engine.Scene ? Engine.NextScene : new OverworldLoader(Overworld.StartMode.Titlescreen, snow);
+        /// <summary>The overworld in the given mode, carrying the snow on.</summary>
+        public static Scene _GetNextScene(Overworld.StartMode startMode, HiresSnow snow) => new OverworldLoader(startMode, snow);
     }
 }

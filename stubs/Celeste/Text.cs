@@ -140,7 +140,6 @@ namespace Celeste {
                 if (parts.Length == 0) continue;
                 string eventType = parts[0];
                 List<string> args = parts.Skip(1).ToList();
-                int count = group.Nodes.Count;
                 if (eventType == "n") {
                     group.Nodes.Add(new NewLine());
                     continue;
@@ -154,8 +153,9 @@ namespace Celeste {
                     continue;
                 }
                 if (eventType == "trigger" || eventType == "silent_trigger") goto Trigger;
-                if (args.Count > 0) goto Unknown;
-                continue;
+                if (args.Count == 0) continue;
+                int count = group.Nodes.Count;
+                goto Unknown;
             Trigger:
                 if (eventType == "trigger") group.Nodes.Add(new Trigger { Index = int.Parse(args[0]) });
                 else if (eventType == "silent_trigger") group.Nodes.Add(new Trigger { Index = int.Parse(args[0]), Silent = true });

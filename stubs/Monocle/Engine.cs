@@ -22,9 +22,6 @@ public class Engine : Game {
 
     private Scene scene, nextScene;
 
-    /// <summary>The scene the next frame switches to.</summary>
-    internal static Scene NextScene => Instance.nextScene;
-
     public static Scene Scene {
         get => Instance.scene;
         set => Instance.nextScene = value;
@@ -207,7 +204,7 @@ public class RendererList {
 
     internal RendererList(Scene scene) { this.scene = scene; }
 
-    public void Add(Renderer renderer) { if (renderer != null) toAdd.Add(renderer); }
+    public void Add(Renderer renderer) => toAdd.Add(renderer);
     public void Remove(Renderer renderer) => toRemove.Add(renderer);
 
     internal void UpdateLists() {

@@ -179,17 +179,24 @@ namespace Microsoft.Xna.Framework.Graphics {
         private readonly GraphicsDevice device;
         private Matrix matrix = Matrix.Identity;
         private Effect effect;
+        private bool begun;
 
         public SpriteBatch(GraphicsDevice device) { this.device = device; }
 
         public void Begin() => Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp, DepthStencilState.None, RasterizerState.CullCounterClockwise, null, Matrix.Identity);
 
+        /// <summary>As on the real framework, a batch is begun once and ended before it begins again.</summary>
         public void Begin(SpriteSortMode sortMode, BlendState blend, SamplerState sampler, DepthStencilState depth, RasterizerState raster, Effect effect, Matrix transform) {
+            if (begun) throw new InvalidOperationException("Begin cannot be called again until End has been called.");
+            begun = true;
             matrix = transform;
             this.effect = effect;
         }
 
-        public void End() { }
+        public void End() {
+            if (!begun) throw new InvalidOperationException("End was called before Begin.");
+            begun = false;
+        }
 
         public void Draw(Texture2D texture, Vector2 position, Color color) =>
             Draw(texture, position, null, color, 0f, Vector2.Zero, Vector2.One, SpriteEffects.None, 0f);

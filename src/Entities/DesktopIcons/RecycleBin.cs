@@ -75,6 +75,14 @@ public class RecycleBin : Entity
 
     }
 
+    // Leaving the level mid-routine (a restart or quit from the pause menu) lets later levels
+    // render again.
+    public override void SceneEnd(Scene scene)
+    {
+        base.SceneEnd(scene);
+        WorldGone = false;
+    }
+
     private IEnumerator EndRoutine()
     {
         if (Scene is not Level level) yield break;

@@ -115,15 +115,15 @@ public static partial class HdStylemaskHooks {
         }
 
         // foreground
-        if (!cursor.TryGotoNextBestFit(MoveType.Before,
+        if (!cursor.TryGotoNextBestFit(MoveType.After,
                 instr => instr.MatchCallvirt<SpriteBatch>("End")
             )) return;
 
         cursor.EmitLdarg0();
         cursor.EmitDelegate(RenderStylemasksFgHd);
 
-        // Injected before the matching SpriteBatch.End, so the foreground HD pass draws inside the
-        // level's final screen-space pass.
+        // Injected after the matching SpriteBatch.End, so the foreground HD pass draws over the
+        // level's final screen-space pass with a batch of its own.
         static void RenderStylemasksFgHd(Level level) {
             // Render the style HD stylemasks only; they'll be handled as non-HD later on
             ShouldRenderHd = true;
