@@ -53,6 +53,14 @@ public static class Host {
         }
         throw new TimeoutException("nothing came within " + frames + " frames");
     }
+
+    /// <summary>The window stands in the middle of its display.</summary>
+    public static void AssertCentred(IntPtr window) {
+        SDL2.SDL.SDL_GetDisplayBounds(SDL2.SDL.SDL_GetWindowDisplayIndex(window), out SDL2.SDL.SDL_Rect display);
+        SDL2.SDL.SDL_GetWindowSize(window, out int w, out int h);
+        SDL2.SDL.SDL_GetWindowPosition(window, out int x, out int y);
+        Assert.Equal((display.x + (display.w - w) / 2, display.y + (display.h - h) / 2), (x, y));
+    }
 }
 
 /// <summary>Tests whose textboxes go on at once: confirm is held while each runs.</summary>

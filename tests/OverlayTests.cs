@@ -16,13 +16,6 @@ public class OverlayTests {
 
     private static T Field<T>(string name) => (T) typeof(WindowUtils).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
-    private static void AssertCentred(IntPtr game) {
-        SDL.SDL_GetDisplayBounds(0, out SDL.SDL_Rect display);
-        SDL.SDL_GetWindowSize(game, out int w, out int h);
-        SDL.SDL_GetWindowPosition(game, out int x, out int y);
-        Assert.Equal((display.x + (display.w - w) / 2, display.y + (display.h - h) / 2), (x, y));
-    }
-
     [Fact]
     public void TheOverlayMirrorsThePlayerOutsideTheKeyedOutGameViewWhileInsideTheTrigger() {
         bool setting = WhereAmIModule.Settings.UseHardwareAcceleration;
@@ -52,7 +45,7 @@ public class OverlayTests {
                 Assert.Equal((0x080800A0L, 0x0000FF00u, (byte) 0, 1u), (exstyle.ToInt64(), key, alpha, keyFlags));
                 SDL.SDL_GetRendererInfo(Field<IntPtr>("SecondRenderer"), out SDL.SDL_RendererInfo info);
                 Assert.NotEqual(0u, info.flags & (uint) (accelerated ? SDL.SDL_RendererFlags.SDL_RENDERER_ACCELERATED : SDL.SDL_RendererFlags.SDL_RENDERER_SOFTWARE));
-                AssertCentred(game);
+                Host.AssertCentred(game);
 
                 // The uploaded frame (RGBA) at window scale 2: a world point is drawn at (point - camera + centring offset) * 2.
                 byte[] frame = Field<byte[]>("ByteBuffer");
@@ -94,7 +87,7 @@ public class OverlayTests {
             Host.Enter(room);
             SDL.SDL_SetWindowPosition(game, 5, 5);
             Host.Step();
-            AssertCentred(game);
+            Host.AssertCentred(game);
         } finally {
             WindowUtils.CloseOverlay();
             SDL.SDL_SetWindowPosition(game, startX, startY);

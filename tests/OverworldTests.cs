@@ -70,10 +70,7 @@ public class OverworldTests {
                 Assert.Equal("whoami/whereami/" + new[] { "gallery", "theinternet", "wheredoibelong" }[i], level.Session.Area.SID);
             }
             Assert.True(Shown(window) && Shown(console));
-            SDL.SDL_GetDisplayBounds(SDL.SDL_GetWindowDisplayIndex(window), out SDL.SDL_Rect display);
-            SDL.SDL_GetWindowSize(window, out int width, out int height);
-            SDL.SDL_GetWindowPosition(window, out int x, out int y);
-            Assert.Equal((display.x + (display.w - width) / 2, display.y + (display.h - height) / 2), (x, y));
+            Host.AssertCentred(window);
         } finally {
             SDL.SDL_SetWindowTitle(window, title);
         }
