@@ -23,9 +23,8 @@ public class BenchCutscene : CutsceneEntity
         if (player == null) yield break;
         
         player.ForceCameraUpdate = true;
-        // State 11 is the dummy state, used so DummyWalkTo and the scripted animations can drive
-        // the player.
-        player.StateMachine.State = 11;
+        // The dummy state is used so DummyWalkTo and the scripted animations can drive the player.
+        player.StateMachine.State = Player.StDummy;
         player.StateMachine.Locked = true;
 
         level.PauseLock = true;
@@ -51,7 +50,7 @@ public class BenchCutscene : CutsceneEntity
         yield return 0.05f;
         player.DummyAutoAnimate = true;
         EndCutscene(level);
-        // The OnEnd in this class restores normal state (0), releases the lock and unpauses.
+        // The OnEnd in this class restores the normal state, releases the lock and unpauses.
         EndCutscene(level);
     }
 
@@ -59,7 +58,7 @@ public class BenchCutscene : CutsceneEntity
     {
         var player = level.Tracker.GetEntity<Player>();
         if (player == null) return;
-        player.StateMachine.State = 0;
+        player.StateMachine.State = Player.StNormal;
         player.StateMachine.Locked = false;
 
         level.PauseLock = false;
@@ -101,12 +100,12 @@ public class PrologueCutscene : CutsceneEntity
         if (player == null) yield break;
         
         player.ForceCameraUpdate = true;
-        player.StateMachine.State = 20;
+        player.StateMachine.State = Player.StTempleFall;
         player.StateMachine.Locked = false;
 
         level.PauseLock = true;
-        while (player.StateMachine.State == 20) yield return null;
-        player.StateMachine.State = 11;
+        while (player.StateMachine.State == Player.StTempleFall) yield return null;
+        player.StateMachine.State = Player.StDummy;
         player.DummyAutoAnimate = false;
         player.Sprite.Play("tiredStill");
         yield return 2f;
@@ -143,7 +142,7 @@ public class PrologueCutscene : CutsceneEntity
     {
         var player = level.Tracker.GetEntity<Player>();
         if (player == null) return;
-        player.StateMachine.State = 0;
+        player.StateMachine.State = Player.StNormal;
         player.StateMachine.Locked = false;
 
         level.PauseLock = false;
@@ -163,7 +162,7 @@ public class SkyCutscene : CutsceneEntity
         if (player == null) yield break;
         
         player.ForceCameraUpdate = true;
-        player.StateMachine.State = 11;
+        player.StateMachine.State = Player.StDummy;
         player.StateMachine.Locked = false;
 
         level.PauseLock = true;
@@ -186,7 +185,7 @@ public class SkyCutscene : CutsceneEntity
         player.Visible = true;
         Audio.Play("event:/WhereAmI/spotlight");
         HamburgerHelperImports.SetWindowTitle?.Invoke("falling forever.");
-        player.StateMachine.State = 20;
+        player.StateMachine.State = Player.StTempleFall;
         yield return 3f;
         
         // EnableGlitch runs as a dialog event at its trigger point inside the text.
@@ -235,7 +234,7 @@ public class WalkBackwards : CutsceneEntity
         if (player == null) yield break;
         
         player.Speed = Vector2.Zero;
-        player.StateMachine.State = 11;
+        player.StateMachine.State = Player.StDummy;
         player.StateMachine.Locked = false;
 
         level.PauseLock = true;
@@ -249,7 +248,7 @@ public class WalkBackwards : CutsceneEntity
         yield return 0.25f;
         Add(new Coroutine(PanCamera(player, 2f)));
         yield return player.DummyWalkTo(player.Position.X + 32f, walkBackwards: true, speedMultiplier: 1);
-        player.StateMachine.State = 20;
+        player.StateMachine.State = Player.StTempleFall;
         
         yield return 2f;
         
