@@ -18,7 +18,7 @@ public class FakeOuiTitleScreen : Entity {
     public FakeOuiTitleScreen(TheEvilFuckedUpFakeMenu menu) {
         Menu = menu;
         Title = GFX.Game["title/logo"];
-        AddTag((int) Tags.HUD);
+        AddTag(Tags.HUD);
     }
 
     public IEnumerator Enter() {

@@ -41,7 +41,7 @@ public class PhotographyTransition : Trigger
         public GlitchRendering(Vector2 position) : base(position)
         {
             Add(new BeforeRenderHook(BeforeRender));
-            AddTag((int)Tags.HUD);
+            AddTag(Tags.HUD);
         }
         
         public override void Update()

@@ -59,13 +59,13 @@ public static class WindowUtils {
         // wide.
         if (OverlaySmallTarget == null)
             OverlaySmallTarget =
-                (RenderTarget2D)VirtualContent.CreateRenderTarget(
+                VirtualContent.CreateRenderTarget(
                     "where-small-target",
                     displayBounds.w / WindowScale,
                     displayBounds.h / WindowScale);
         if (OverlayTarget == null)
             OverlayTarget =
-                (RenderTarget2D)VirtualContent.CreateRenderTarget(
+                VirtualContent.CreateRenderTarget(
                     "where-mirror-target",
                     displayBounds.w,
                     displayBounds.h);

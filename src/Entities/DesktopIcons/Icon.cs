@@ -32,7 +32,7 @@ public class Icon : Actor
         // frozen in place until something lowers it.
         Hold.gravityTimer = 5E+11f;
         Hold.SpeedGetter = () => Speed;
-        AddTag((int) TagsExt.SubHUD);
+        AddTag(TagsExt.SubHUD);
     }
 
 
@@ -138,12 +138,12 @@ public class Icon : Actor
         Speed = Vector2.Zero;
         // Persistent while held so the icon follows the player across room transitions; the tag is
         // dropped again on release.
-        AddTag((int) Tags.Persistent);
+        AddTag(Tags.Persistent);
     }
 
     private void OnRelease(Vector2 force)
     {
-        RemoveTag((int) Tags.Persistent);
+        RemoveTag(Tags.Persistent);
         // A purely sideways throw gets a small upward component, e.g. force (1,0) becomes
         // (1,-0.4), giving speed (200,-80).
         if (force.X != 0f && force.Y == 0f)

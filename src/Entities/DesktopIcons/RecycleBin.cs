@@ -28,8 +28,8 @@ public class RecycleBin : Entity
     {
         Collider = new Hitbox(12f, 12f, 2f, 2f);
         Void = GFX.Game["objects/WhereAmI/bin/void"];
-        AddTag((int) Tags.HUD);
-        AddTag((int) Tags.PauseUpdate);
+        AddTag(Tags.HUD);
+        AddTag(Tags.PauseUpdate);
     }
 
     internal static void Load()
