@@ -116,12 +116,10 @@ public class PrologueCutscene : CutsceneEntity
         for (int i = 0; i < 15; i++)
         {
             // Boxes step down by 240 and wrap at 1080, e.g. i=5 gives 120 + 120 = 240.
-            Vector2 pos = new Vector2(0, 120f);
-            float y = pos.Y + (i * 240 % 1080);
-            Vector2 vector2 = new(pos.X, y);
+            Vector2 position = new(0, 120f + (i * 240 % 1080));
             // Coroutines run side by side, so the fifteen boxes pile up 0.1 seconds apart instead
             // of one after another.
-            Add(new Coroutine(CustomTextSay("whoami_belonging_fallentoofar2", vector2, false, list)));
+            Add(new Coroutine(CustomTextSay("whoami_belonging_fallentoofar2", position, false, list)));
             yield return 0.1f;
         }
         level.Session.SetFlag("corruptionOver");

@@ -76,12 +76,8 @@ public static class WindowUtils {
             SDL.SDL_WindowFlags.SDL_WINDOW_SHOWN |
             SDL.SDL_WindowFlags.SDL_WINDOW_BORDERLESS
         );
-        // The overlay covers the whole display, so both centring offsets work out to 0.
-        var overlayDisplayW = displayBounds.w;
-        var overlayDisplayH = displayBounds.h;
-        var overlayDisplayX = displayBounds.x + (displayBounds.w - overlayDisplayW) / 2;
-        var overlayDisplayY = displayBounds.y + (displayBounds.h - overlayDisplayH) / 2;
-        SDL.SDL_SetWindowPosition(SecondWindow, overlayDisplayX, overlayDisplayY);
+        // The overlay covers the whole display, so it sits at the display's own corner.
+        SDL.SDL_SetWindowPosition(SecondWindow, displayBounds.x, displayBounds.y);
         
         // must apply opacity to layered transparent window right away
         SDL.SDL_SysWMinfo wmInfo = new();

@@ -89,33 +89,33 @@ public class Icon : Actor
             MoveV(Speed.Y * Engine.DeltaTime, OnCollideV);
             // Past the right edge the icon drifts further right and is removed once fully 8 pixels
             // out, so it can be thrown into the next room.
-            if (Center.X > (level).Bounds.Right)
+            if (Center.X > level.Bounds.Right)
             {
                 MoveH(32f * Engine.DeltaTime, null);
-                if (Left - 8f > (level).Bounds.Right)
+                if (Left - 8f > level.Bounds.Right)
                 {
                     RemoveSelf();
                 }
             }
-            else if (Left < (level).Bounds.Left)
+            else if (Left < level.Bounds.Left)
             {
-                Left = (level).Bounds.Left;
+                Left = level.Bounds.Left;
                 Speed.X *= -0.4f;
             }
-            else if (Top < (level).Bounds.Top - 4)
+            else if (Top < level.Bounds.Top - 4)
             {
-                Top = (level).Bounds.Top + 4;
+                Top = level.Bounds.Top + 4;
                 Speed.Y = 0f;
             }
-            else if (Bottom > (level).Bounds.Bottom && SaveData.Instance.Assists.Invincible)
+            else if (Bottom > level.Bounds.Bottom && SaveData.Instance.Assists.Invincible)
             {
-                Bottom = (level).Bounds.Bottom;
+                Bottom = level.Bounds.Bottom;
                 Speed.Y = -300f;
                 Audio.Play("event:/game/general/assist_screenbottom", Position);
             }
             // The icon is nudged right when it is within 10 pixels of the left edge, keeping it
             // clear of the clamp above.
-            if (X < (level).Bounds.Left + 10)
+            if (X < level.Bounds.Left + 10)
             {
                 MoveH(32f * Engine.DeltaTime);
             }
@@ -231,13 +231,7 @@ public class Icon : Actor
         Camera camera = level.Camera;
         // The position is scaled by 6 before subtracting the camera, placing the sprite in the 6x
         // larger HUD space used by the SubHUD tag; draw scale 0.5 follows that same space.
-        float x1 = Position.X * 6f;
-        Vector2 vector = camera.Position * 6f;
-        float x2 = x1 - vector.X;
-        float y1 = Position.Y * 6f;
-        vector = camera.Position * 6f;
-        float y2 = y1 - vector.Y;
-        Vector2 vector2 = camera.CameraToScreen(new Vector2(x2, y2));
-        Sprite.DrawCentered(vector2, Color.White, 0.5f);
+        Vector2 position = camera.CameraToScreen(Position * 6f - camera.Position * 6f);
+        Sprite.DrawCentered(position, Color.White, 0.5f);
     }
 }

@@ -298,12 +298,11 @@ public static partial class HdStylemaskHooks {
                             // source rectangle of (10, 20, 40, 30) becomes (60, 120, 240, 180).
                             float scaleFactor = Engine.ViewWidth / 320f;
                             foreach (Mask.MaskSlice slice in mask.GetMaskSlices()) {
-                                Mask.MaskSlice viewMatchingSlice = slice;
                                 Rectangle viewMatchingSliceSize = new Rectangle(
-                                    (int)(viewMatchingSlice.Source.X * scaleFactor),
-                                    (int)(viewMatchingSlice.Source.Y * scaleFactor),
-                                    (int)(viewMatchingSlice.Source.Width * scaleFactor),
-                                    (int)(viewMatchingSlice.Source.Height * scaleFactor)
+                                    (int)(slice.Source.X * scaleFactor),
+                                    (int)(slice.Source.Y * scaleFactor),
+                                    (int)(slice.Source.Width * scaleFactor),
+                                    (int)(slice.Source.Height * scaleFactor)
                                 );
 
                                 // The same scaled rectangle is used as both destination and
@@ -313,7 +312,7 @@ public static partial class HdStylemaskHooks {
                                     buffer,
                                     viewMatchingSliceSize,
                                     viewMatchingSliceSize,
-                                    Color.White * viewMatchingSlice.GetValue(mask.AlphaFrom, mask.AlphaTo),
+                                    Color.White * slice.GetValue(mask.AlphaFrom, mask.AlphaTo),
                                     0f,
                                     Vector2.Zero,
                                     SpriteEffects.None,
