@@ -134,8 +134,8 @@ public class TheEvilFuckedUpFakeMenu : Entity {
             return;
         }
 
-        cursor.EmitDelegate(FuckDelegate);
-        return; float FuckDelegate(float orig) => 200; // funny
+        cursor.EmitDelegate(FarPlane);
+        return; float FarPlane(float orig) => 200; // funny
     }
     private static void SceneOnRender(On.Monocle.Scene.orig_Render orig, Scene self) {
         // Snow is drawn before the scene's own render, so it sits underneath the loading screen.

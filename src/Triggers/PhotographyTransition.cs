@@ -27,7 +27,7 @@ public class PhotographyTransition : Trigger
         /// <summary>
         /// Passed to the shader's Randomize parameter each frame.
         /// </summary>
-        public bool fuckshit;
+        public bool Randomize;
         
         // Shader
         private static VirtualRenderTarget Target;
@@ -69,7 +69,7 @@ public class PhotographyTransition : Trigger
             Effect ??= new Effect(Engine.Graphics.GraphicsDevice, shader.Data);
             
             Effect.Parameters["Time"].SetValue(Time);
-            Effect.Parameters["Randomize"].SetValue(fuckshit);
+            Effect.Parameters["Randomize"].SetValue(Randomize);
             
             device.SetRenderTarget(Target);
             // The target is cleared to white and covered by a red rect. The level buffer is then
@@ -164,7 +164,7 @@ public class PhotographyTransition : Trigger
         GlitchRendering glitch = new GlitchRendering(Vector2.Zero);
         level.Add(glitch);
         
-        glitch.fuckshit = true;
+        glitch.Randomize = true;
         UltraFuckedUp = true;
         
         yield return 0.25f;
@@ -204,7 +204,7 @@ public class PhotographyTransition : Trigger
         
         yield return 0.5f;
 
-        glitch.fuckshit = true;
+        glitch.Randomize = true;
         UltraFuckedUp = true;
 
         yield return 0.5f;

@@ -194,9 +194,9 @@ public static class WindowUtils {
             // The cursor rides 15 px above the window's top centre. While that point is off the
             // display, the cursor is hidden and parked instead.
             var cursorPos = lerp + cursorOffset;
-            var uhohstinky = cursorPos.X > displayBounds.x + displayBounds.w || cursorPos.X < displayBounds.x || cursorPos.Y > displayBounds.y + displayBounds.h || cursorPos.Y < displayBounds.y;
-            cursorPos = uhohstinky ? new Vector2(displayBounds.x + displayBounds.w, displayBounds.y + displayBounds.h / 2f) : cursorPos;
-            SDL.SDL_ShowCursor(uhohstinky ? 0 : 1);
+            var cursorOffDisplay = cursorPos.X > displayBounds.x + displayBounds.w || cursorPos.X < displayBounds.x || cursorPos.Y > displayBounds.y + displayBounds.h || cursorPos.Y < displayBounds.y;
+            cursorPos = cursorOffDisplay ? new Vector2(displayBounds.x + displayBounds.w, displayBounds.y + displayBounds.h / 2f) : cursorPos;
+            SDL.SDL_ShowCursor(cursorOffDisplay ? 0 : 1);
             SDL.SDL_WarpMouseGlobal((int)cursorPos.X, (int)cursorPos.Y);
             yield return null;
         }

@@ -70,12 +70,12 @@ public class Icon : Actor
                 }
                 // Horizontal friction is halved while rising, so an upward throw keeps its
                 // sideways speed longer.
-                float num = 350f;
+                float friction = 350f;
                 if (Speed.Y < 0f)
                 {
-                    num *= 0.5f;
+                    friction *= 0.5f;
                 }
-                Speed.X = Calc.Approach(Speed.X, 0f, num * Engine.DeltaTime);
+                Speed.X = Calc.Approach(Speed.X, 0f, friction * Engine.DeltaTime);
                 if (NoGravityTimer > 0f)
                 {
                     NoGravityTimer -= Engine.DeltaTime;
@@ -119,14 +119,14 @@ public class Icon : Actor
             {
                 MoveH(32f * Engine.DeltaTime);
             }
-            Player entity = this.Scene.Tracker.GetEntity<Player>();
+            Player player = this.Scene.Tracker.GetEntity<Player>();
             // Overlapping a temple gate pushes the icon toward the player, with the gate briefly
             // non-collidable so the move is not blocked by it.
             TempleGate temple = CollideFirst<TempleGate>();
-            if (temple != null && entity != null)
+            if (temple != null && player != null)
             {
                 temple.Collidable = false;
-                MoveH(Math.Sign(entity.X - X) * 32 * Engine.DeltaTime);
+                MoveH(Math.Sign(player.X - X) * 32 * Engine.DeltaTime);
                 temple.Collidable = true;
             }
         }

@@ -134,15 +134,15 @@ public static partial class HdStylemaskHooks {
     private static VirtualRenderTarget PatchedEnsureBufferDimensions(Func<VirtualRenderTarget, VirtualRenderTarget> orig, VirtualRenderTarget target) {
         // HD buffers are six times the base buffer size in each dimension; for example, a 320x180
         // base becomes 1920x1080. The factor here has to match the one used in PatchedGetBuffer.
-        int f = GetHdBackdrop ? 6 : 1;
+        int factor = GetHdBackdrop ? 6 : 1;
 
         // Early exit leaves null or disposed targets untouched, and skips Reload when the size
         // already matches, so a correctly sized buffer is never recreated.
-        if (target is null || target.IsDisposed || target.Width == ZoomOutCompat.BufferWidth * f
-                && target.Height == ZoomOutCompat.BufferHeight * f) return target;
+        if (target is null || target.IsDisposed || target.Width == ZoomOutCompat.BufferWidth * factor
+                && target.Height == ZoomOutCompat.BufferHeight * factor) return target;
 
-        target.Width = ZoomOutCompat.BufferWidth * f;
-        target.Height = ZoomOutCompat.BufferHeight * f;
+        target.Width = ZoomOutCompat.BufferWidth * factor;
+        target.Height = ZoomOutCompat.BufferHeight * factor;
         target.Reload();
 
         return target;
@@ -165,12 +165,12 @@ public static partial class HdStylemaskHooks {
         name = prefix + name + tag;
         // The factor of six must stay equal to the one in PatchedEnsureBufferDimensions, or the
         // resize there would undo this size on the next lookup.
-        int size = GetHdBackdrop ? 6 : 1;
+        int factor = GetHdBackdrop ? 6 : 1;
 
         buffers[key] = buffer = VirtualContent.CreateRenderTarget(
             name,
-            ZoomOutCompat.BufferWidth * size,
-            ZoomOutCompat.BufferHeight * size
+            ZoomOutCompat.BufferWidth * factor,
+            ZoomOutCompat.BufferHeight * factor
         );
 
         return ZoomOutCompat.EnsureBufferDimensions(buffer);
