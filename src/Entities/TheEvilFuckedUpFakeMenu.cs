@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Mono.Cecil.Cil;
 using MonoMod.Cil;
 using Monocle;
-using MonocleDirect = Monocle.Draw;
 
 namespace Celeste.Mod.WhereAmI.Entities;
 

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using MonoMod.Cil;
 using Monocle;
-using MonocleDirect = Monocle.Draw;
 
 namespace Celeste.Mod.WhereAmI.Entities;
 
